@@ -12,6 +12,9 @@ using Xunit;
 public abstract class KeyTest : IDisposable
 {
     protected const string KeyPath = @"Software\redstone\kor\red.exe";
+    // The two keys that the setup writes.
+    protected const string SetupGameKey = @"software\L&K Logic Korea\RenneVo";
+    protected const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RenneVo";
     protected static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     protected readonly string Dir = Path.Combine(Path.GetTempPath(), "RenneVoTest-" + Guid.NewGuid().ToString("N"));
 
@@ -26,7 +29,8 @@ public abstract class KeyTest : IDisposable
 
     static void Clean()
     {
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\redstone", false);
+        foreach (string key in new string[] { @"Software\redstone", SetupGameKey, UninstallKey })
+            Registry.CurrentUser.DeleteSubKeyTree(key, false);
         GameKeyGuard.CleanupJournalDir();
     }
 
@@ -74,7 +78,7 @@ public abstract class KeyTest : IDisposable
     protected void Stage()
     {
         Directory.CreateDirectory(Dir);
-        foreach (string f in new string[] { "Launcher.exe", "RedStoneLocalBypassMutex.exe", "RenneVo.cfg" })
+        foreach (string f in new string[] { "Launcher.exe", "RenneVoUninstall.exe", "RedStoneLocalBypassMutex.exe", "RenneVo.cfg" })
             File.Copy(Path.Combine(Bin, f), Path.Combine(Dir, f));
     }
 
