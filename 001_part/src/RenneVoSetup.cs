@@ -180,7 +180,7 @@ class RenneVoSetup
             try
             {
                 Say("ゲームデータを取得しています...");
-                DownloadWithProgress(ClientZipUrl, zip);
+                DownloadWithProgress(Environment.GetEnvironmentVariable("RENNEVO_CLIENT_URL") ?? ClientZipUrl, zip);
                 Say("展開しています...");
                 Pct(80);
                 ExtractOver(zip, dir);
@@ -256,16 +256,16 @@ class RenneVoSetup
     static void ExtractOver(string zip, string dir)
     {
         string baseFull = Path.GetFullPath(dir);
-        if (!baseFull.EndsWith("\\")) baseFull += "\\";
+        if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString())) baseFull += Path.DirectorySeparatorChar;
         using (ZipArchive ar = ZipFile.OpenRead(zip))
         {
             int done = 0, total = ar.Entries.Count;
             foreach (ZipArchiveEntry e in ar.Entries)
             {
-                string name = e.FullName.Replace('/', '\\');
-                bool isDir = e.Name.Length == 0 || name.EndsWith("\\");
-                string path = Path.GetFullPath(Path.Combine(dir, name.TrimEnd('\\')));
-                string check = isDir ? path + "\\" : path;
+                string name = e.FullName.Replace('/', Path.DirectorySeparatorChar);
+                bool isDir = e.Name.Length == 0 || name.EndsWith(Path.DirectorySeparatorChar.ToString());
+                string path = Path.GetFullPath(Path.Combine(dir, name.TrimEnd(Path.DirectorySeparatorChar)));
+                string check = isDir ? path + Path.DirectorySeparatorChar : path;
                 if (!check.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("展開先がインストール先の外を指しています: " + e.FullName);
                 if (isDir) { Directory.CreateDirectory(path); }
