@@ -25,8 +25,8 @@ static class RenneVoUninstall
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (desktop.Length > 0) File.Delete(Path.Combine(desktop, "RenneVo.lnk"));
         string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-        if (programs.Length > 0 && Directory.Exists(Path.Combine(programs, StartMenuFolder)))
-            Directory.Delete(Path.Combine(programs, StartMenuFolder), true);
+        string startMenu = Path.Combine(programs, StartMenuFolder);
+        if (programs.Length > 0 && Directory.Exists(startMenu)) Directory.Delete(startMenu, true);
         Remove(dir);
     }
 

@@ -50,7 +50,7 @@ public static class Advapi32Bridge
         return Hand(k.OpenSubKey(Text(subKey), (samDesired & (KEY_SET_VALUE | KEY_CREATE_SUB_KEY)) != 0), result);
     }
 
-    public static int RegCreateKeyExW(IntPtr hKey, IntPtr subKey, int samDesired, IntPtr result, IntPtr disp)
+    public static int RegCreateKeyExW(IntPtr hKey, IntPtr subKey, IntPtr result, IntPtr disp)
     {
         RegistryKey k = Key(hKey);
         if (k == null) return ERROR_INVALID_HANDLE;

@@ -49,8 +49,8 @@ int RegOpenKeyExW(void *hKey, const void *subKey, int options, int samDesired, v
 int RegCreateKeyExW(void *hKey, const void *subKey, int reserved, const void *cls, int options,
                     int samDesired, void *secAttr, void **result, int *disp)
 {
-    void *args[] = { &hKey, &subKey, &samDesired, &result, &disp };
-    return call("RegCreateKeyExW", args, 5);
+    void *args[] = { &hKey, &subKey, &result, &disp };
+    return call("RegCreateKeyExW", args, 4);
 }
 
 int RegQueryValueExW(void *hKey, const void *name, void *reserved, int *type, void *data, int *cbData)
