@@ -78,6 +78,7 @@ class RenneVoSetup
     static Form form;
     static TextBox pathBox;
     static Button browseBtn, installBtn;
+    static EventHandler startInstall;
     static Label status;
     static ProgressBar bar;
 
@@ -128,13 +129,14 @@ class RenneVoSetup
         installBtn = new Button();
         installBtn.Text = "インストール"; installBtn.Font = mono;
         installBtn.SetBounds(390, 194, 112, 28);
-        installBtn.Click += delegate {
+        startInstall = delegate {
             installBtn.Enabled = false; browseBtn.Enabled = false; pathBox.Enabled = false;
             Thread worker = new Thread(Run);
             worker.IsBackground = true;
             worker.SetApartmentState(ApartmentState.STA);
             worker.Start();
         };
+        installBtn.Click += startInstall;
         form.Controls.Add(installBtn);
     }
 
@@ -232,6 +234,7 @@ class RenneVoSetup
             Say("完了しました。デスクトップ（またはスタートメニュー）の RenneVo から起動してください。");
             form.BeginInvoke((MethodInvoker)delegate {
                 installBtn.Text = "閉じる"; installBtn.Enabled = true;
+                installBtn.Click -= startInstall;
                 installBtn.Click += delegate { Application.Exit(); };
             });
         }

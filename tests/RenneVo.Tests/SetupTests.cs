@@ -31,8 +31,8 @@ public class SetupTests : KeyTest
     // What the download serves: the built client zip, or a 404 when null.
     byte[] client = BuiltClient;
 
-    // Clicks install for `dir` and pumps events until the button reads 閉じる or an error box
-    // opens; the box (Mono's MessageBoxForm) is closed and its text returned.
+    // Clicks install for `dir` and pumps events until the button reads 閉じる, which is then
+    // clicked, or an error box opens; the box (Mono's MessageBoxForm) is closed and its text returned.
     string Install(string dir)
     {
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
@@ -70,6 +70,7 @@ public class SetupTests : KeyTest
                 }
             }
             Assert.True(shown != null || install.Text == "閉じる", "the install neither ended nor failed");
+            if (shown == null) install.PerformClick();
             form.Close();
             return shown;
         }
@@ -119,6 +120,7 @@ public class SetupTests : KeyTest
     {
         Assert.Null(Install(Dir));
         Assert.StartsWith("完了しました", Field<Label>("status").Text);
+        Assert.True(Field<Button>("installBtn").Enabled, "閉じる started the install again");
 
         foreach (string f in new string[] { "Launcher.exe", "RenneVoUpdater.exe", "RenneVoUninstall.exe", "RenneVo.cfg",
                                             "RedStoneLocalBypassMutex.exe", Path.Combine("data", "client.txt") })
