@@ -43,7 +43,7 @@ class RenneVoSetup
     {
         try
         {
-            Encoding ansi = Encoding.Default;
+            Encoding ansi = Encoding.ASCII;
             return ansi.GetString(ansi.GetBytes(path)) == path;
         }
         catch { return true; }

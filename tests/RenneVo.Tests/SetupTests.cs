@@ -104,8 +104,9 @@ public class SetupTests : KeyTest
         string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         Assert.Equal(Path.Combine(local, "Programs", "RenneVo"), Field<TextBox>("pathBox").Text);
 
-        // A per-user folder that the ANSI code page can't hold gives way to the fallback
-        // (Mono's LocalApplicationData follows XDG_DATA_HOME; LANG=C makes the code page ASCII).
+        // A per-user folder that is not ASCII gives way to the fallback
+        // (Mono's LocalApplicationData follows XDG_DATA_HOME; under LANG=C.UTF-8 the code page
+        // holds Japanese, as on a Japanese system).
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "データ"));
         try {
             Build();
@@ -141,7 +142,7 @@ public class SetupTests : KeyTest
     }
 
     [Theory]
-    [InlineData("non-ANSI path", "この場所にはインストールできません")]
+    [InlineData("non-ASCII path", "この場所にはインストールできません")]
     [InlineData("unwritable", "このフォルダに書き込めません")]
     [InlineData("file in use", "このフォルダのファイルが使用中です")]
     [InlineData("HTTP error", "ゲームデータの取得に失敗しました")]
@@ -154,7 +155,7 @@ public class SetupTests : KeyTest
         Directory.CreateDirectory(Dir);
         // CI runs as root, which writes anywhere: a folder in the write probe's place refuses it.
         switch (situation) {
-            case "non-ANSI path": dir = Path.Combine(Dir, "データ"); break;
+            case "non-ASCII path": dir = Path.Combine(Dir, "データ"); break;
             case "unwritable": Directory.CreateDirectory(Path.Combine(Dir, ".rr_test")); break;
             case "file in use": held = new FileStream(Path.Combine(Dir, "Launcher.exe"), FileMode.Create, FileAccess.ReadWrite, FileShare.None); break;
             case "HTTP error": client = null; break;
