@@ -347,7 +347,9 @@ class RenneVoSetup
         {
             int sl = s.IndexOf('/'); if (sl <= 0) return 90;
             int l = sl - 1, r = sl + 1;
+            while (l >= 0 && s[l] == ' ') l--;
             while (l >= 0 && char.IsDigit(s[l])) l--;
+            while (r < s.Length && s[r] == ' ') r++;
             while (r < s.Length && char.IsDigit(s[r])) r++;
             int a = int.Parse(s.Substring(l + 1, sl - l - 1));
             int b = int.Parse(s.Substring(sl + 1, r - sl - 1));
