@@ -27,24 +27,24 @@ class RenneVoSetup
     const string ClientZipUrl = "https://downloads.example/client/RenneVo-Client-540.1.zip";
 
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RenneVo";
-    const string StartMenuFolder = "RenneVo";
+    const string AppName = "RenneVo";
     const int EstimatedSizeKb = 1677722;
 
     static string DefaultDir()
     {
         string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                                    "Programs", StartMenuFolder);
+                                    "Programs", AppName);
         // ゲーム本体（BGF）はASCII以外の文字を含むパスを解釈できない。
         // %LOCALAPPDATA% がASCIIで済まない環境では C: ドライブへフォールバック。
-        return IsAnsiSafe(local) ? local : FallbackDir;
+        return IsAsciiSafe(local) ? local : FallbackDir;
     }
 
-    static bool IsAnsiSafe(string path)
+    static bool IsAsciiSafe(string path)
     {
         try
         {
-            Encoding ansi = Encoding.ASCII;
-            return ansi.GetString(ansi.GetBytes(path)) == path;
+            Encoding ascii = Encoding.ASCII;
+            return ascii.GetString(ascii.GetBytes(path)) == path;
         }
         catch { return true; }
     }
@@ -90,19 +90,19 @@ class RenneVoSetup
         form.MaximizeBox = false;
         form.StartPosition = FormStartPosition.CenterScreen;
         form.ClientSize = new Size(520, 230);
-        Font mono = new Font("MS UI Gothic", 9f);
+        Font uiFont = new Font("MS UI Gothic", 9f);
 
-        Label l1 = new Label();
-        l1.Text = "インストール先"; l1.Font = mono;
-        l1.SetBounds(16, 18, 120, 18); form.Controls.Add(l1);
+        Label pathLabel = new Label();
+        pathLabel.Text = "インストール先"; pathLabel.Font = uiFont;
+        pathLabel.SetBounds(16, 18, 120, 18); form.Controls.Add(pathLabel);
 
         pathBox = new TextBox();
-        pathBox.Font = mono;
+        pathBox.Font = uiFont;
         pathBox.Text = DefaultDir();
         pathBox.SetBounds(16, 40, 400, 24); form.Controls.Add(pathBox);
 
         browseBtn = new Button();
-        browseBtn.Text = "参照"; browseBtn.Font = mono;
+        browseBtn.Text = "参照"; browseBtn.Font = uiFont;
         browseBtn.SetBounds(424, 39, 78, 26);
         browseBtn.Click += delegate {
             FolderBrowserDialog f = new FolderBrowserDialog();
@@ -112,7 +112,7 @@ class RenneVoSetup
         form.Controls.Add(browseBtn);
 
         Label note = new Label();
-        note.Font = mono; note.ForeColor = Color.FromArgb(90, 90, 90);
+        note.Font = uiFont; note.ForeColor = Color.FromArgb(90, 90, 90);
         note.Text = "約830MBを取得し、展開すると約1.6GBになります。回線が速ければ1分ほどで終わります。\r\n" +
                     "既定はあなた専用の場所なので、管理者の確認（UAC）は一度も出ません。\r\n" +
                     "C ドライブの空きが足りないとき・別のドライブに置きたいときは「参照」で変更できます。\r\n" +
@@ -123,11 +123,11 @@ class RenneVoSetup
         bar = new ProgressBar(); bar.SetBounds(16, 136, 486, 16);
         bar.Style = ProgressBarStyle.Continuous;
         form.Controls.Add(bar);
-        status = new Label(); status.Font = mono;
+        status = new Label(); status.Font = uiFont;
         status.SetBounds(16, 158, 486, 32); form.Controls.Add(status);
 
         installBtn = new Button();
-        installBtn.Text = "インストール"; installBtn.Font = mono;
+        installBtn.Text = "インストール"; installBtn.Font = uiFont;
         installBtn.SetBounds(390, 194, 112, 28);
         startInstall = delegate {
             installBtn.Enabled = false; browseBtn.Enabled = false; pathBox.Enabled = false;
@@ -148,8 +148,8 @@ class RenneVoSetup
         string dir = pathBox.Text.Trim();
         try
         {
-            // 0) 文字コード: BGF は ASCII 以外のパスを開けない
-            if (!IsAnsiSafe(dir))
+            // 文字コード: BGF は ASCII 以外のパスを開けない
+            if (!IsAsciiSafe(dir))
             {
                 Fail("この場所にはインストールできません:\n" + dir +
                      "\n\nゲーム本体が古い形式のため、この文字を含むフォルダからはファイルを読めません。\n" +
@@ -158,13 +158,13 @@ class RenneVoSetup
             }
             Say("フォルダを準備しています...");
             Directory.CreateDirectory(dir);
-            // 1) 書き込み確認
+            // 書き込み確認
             string probe = Path.Combine(dir, ".rr_test");
             try { File.WriteAllText(probe, "x"); File.Delete(probe); }
             catch { Fail("このフォルダに書き込めません:\n" + dir + "\n\n管理者として実行し直すか、別の場所を選んでください。"); return; }
-            // 2) ファイルロック検査
+            // ファイルロック検査
             if (Busy(dir)) { Fail("このフォルダのファイルが使用中です:\n" + dir + "\n\nゲームとランチャーを閉じてから、もう一度お試しください。"); return; }
-            // 3) 展開
+            // 展開
             Say("必要なファイルを展開しています...");
             Assembly self = Assembly.GetExecutingAssembly();
             for (int i = 0; i < Files.GetLength(0); i++)
@@ -177,7 +177,7 @@ class RenneVoSetup
                 Pct(5 + i * 2);
             }
 
-            // 3.5) ゲーム本体を取得して展開する。
+            // ゲーム本体を取得して展開する。
             string zip = Path.Combine(dir, "_client.zip");
             try
             {
@@ -197,15 +197,15 @@ class RenneVoSetup
                 return;
             }
 
-            // 4) 最新の差分へ追いつく。
+            // 最新の差分へ追いつく。
             Say("最新の差分を確認しています...");
             string log = Path.Combine(dir, "update.log");
             try { File.Delete(log); } catch { }
             ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(dir, "RenneVoUpdater.exe"), "--update");
             psi.WorkingDirectory = dir; psi.UseShellExecute = false; psi.CreateNoWindow = true;
-            Process uf = Process.Start(psi);
+            Process updater = Process.Start(psi);
             // 追従中もログを進捗へ反映する（無反応に見せない）
-            while (uf != null && !uf.HasExited)
+            while (updater != null && !updater.HasExited)
             {
                 Thread.Sleep(700);
                 string last = LastLine(log);
@@ -379,7 +379,7 @@ class RenneVoSetup
         try
         {
             string lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "RenneVo.lnk");
-            CreateLnk(lnk, Path.Combine(dir, "Launcher.exe"), dir, StartMenuFolder);
+            CreateLnk(lnk, Path.Combine(dir, "Launcher.exe"), dir, AppName);
             try { File.AppendAllText(logPath, "ショートカット作成: " + lnk + Environment.NewLine); } catch { }
         }
         catch (Exception ex)
@@ -396,9 +396,9 @@ class RenneVoSetup
         string logPath = Path.Combine(dir, "setup.log");
         try
         {
-            string dirStart = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), StartMenuFolder);
+            string dirStart = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), AppName);
             Directory.CreateDirectory(dirStart);
-            CreateLnk(Path.Combine(dirStart, "RenneVo.lnk"), Path.Combine(dir, "Launcher.exe"), dir, StartMenuFolder);
+            CreateLnk(Path.Combine(dirStart, "RenneVo.lnk"), Path.Combine(dir, "Launcher.exe"), dir, AppName);
             CreateLnk(Path.Combine(dirStart, "RenneVo のアンインストール.lnk"),
                       Path.Combine(dir, "RenneVoUninstall.exe"), dir, "RenneVo をアンインストールします");
             try { File.AppendAllText(logPath, "スタートメニュー作成: " + dirStart + Environment.NewLine); } catch { }
@@ -417,7 +417,7 @@ class RenneVoSetup
             string p = dir.TrimEnd('\\');
             int v = 540;
             int parsed;
-            if (int.TryParse(ClientVersion().Trim(), out parsed) && parsed >= 1 && parsed <= 65535) v = parsed;
+            if (int.TryParse(ClientVersion(), out parsed) && parsed >= 1 && parsed <= 65535) v = parsed;
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"software\L&K Logic Korea\RenneVo"))
             {
                 if (key == null) return;
@@ -440,9 +440,9 @@ class RenneVoSetup
             {
                 if (key == null) return;
                 string p = dir.TrimEnd('\\');
-                key.SetValue("DisplayName", StartMenuFolder);
+                key.SetValue("DisplayName", AppName);
                 key.SetValue("DisplayVersion", ClientVersion());
-                key.SetValue("Publisher", StartMenuFolder);
+                key.SetValue("Publisher", AppName);
                 key.SetValue("InstallLocation", p);
                 key.SetValue("UninstallString", "\"" + Path.Combine(p, "RenneVoUninstall.exe") + "\"");
                 key.SetValue("DisplayIcon", Path.Combine(p, "Launcher.exe"));

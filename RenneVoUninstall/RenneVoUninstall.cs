@@ -9,7 +9,7 @@ static class RenneVoUninstall
     // セットアップ（RenneVoSetup）が書く 2 つのキーと、ショートカットの名前。
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RenneVo";
     const string GameKey = @"software\L&K Logic Korea\RenneVo";
-    const string StartMenuFolder = "RenneVo";
+    const string AppName = "RenneVo";
 
     static void Main()
     {
@@ -25,7 +25,7 @@ static class RenneVoUninstall
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         if (desktop.Length > 0) File.Delete(Path.Combine(desktop, "RenneVo.lnk"));
         string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-        string startMenu = Path.Combine(programs, StartMenuFolder);
+        string startMenu = Path.Combine(programs, AppName);
         if (programs.Length > 0 && Directory.Exists(startMenu)) Directory.Delete(startMenu, true);
         Remove(dir);
     }
