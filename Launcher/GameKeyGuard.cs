@@ -33,7 +33,7 @@ static class GameKeyGuard {
     static readonly object sync = new object();
     static Mutex mutex;
     static bool owned;            // 自プロセスが借りているか
-    static string keyPath = "";   // サブキー路線（例: Software\redstone\kor\red.exe）
+    static string keyPath = "";   // サブキーのパス（例: Software\redstone\kor\red.exe）
     static string ourDir = "";    // パッチのフォルダ（末尾の \ なし）
     static bool restored;         // 二重に戻さない
 
@@ -95,7 +95,7 @@ static class GameKeyGuard {
             } catch { }
             File.AppendAllText(log,
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "  " + msg + Environment.NewLine,
-                new System.Text.UTF8Encoding(false));
+                new UTF8Encoding(false));
         } catch { }
     }
 
@@ -180,12 +180,12 @@ static class GameKeyGuard {
     // base64（UTF-8）に通す。base64 は | を含まないので ReadJournal の区切りに触れない。
     static string B64(string s)
     {
-        return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s));
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
     }
 
     static string UnB64(string s)
     {
-        return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(s));
+        return Encoding.UTF8.GetString(Convert.FromBase64String(s));
     }
 
     // キーパスの比較用（前後の \ を無視し、大文字小文字も無視）。
@@ -205,7 +205,7 @@ static class GameKeyGuard {
         try { lines = File.ReadAllLines(path); }
         catch (Exception e) { Log("控えを読めない: " + e.Message); return null; }
         Journal j = new Journal();
-        bool v = false, hasKey = false, hasExists = false;
+        bool hasVersion = false, hasKey = false, hasExists = false;
         try {
             foreach (string raw in lines) {
                 string line = raw.Trim();
@@ -214,7 +214,7 @@ static class GameKeyGuard {
                 if (eq < 0) continue;                       // 未知の行は読み飛ばす（前進互換）
                 string k = line.Substring(0, eq), val = line.Substring(eq + 1);
                 if (k == "v") {                             // v= は厳密に 1
-                    v = (val == "1");
+                    hasVersion = (val == "1");
                 } else if (k == "key") {
                     j.Key = UnB64(val);                     // キー名はスペース・日本語を含む → base64
                     // An empty key name would point at HKCU itself, so a backup without a usable
@@ -242,7 +242,7 @@ static class GameKeyGuard {
             Log("控えが壊れている: " + e.Message);
             return null;
         }
-        if (!v) { Log("控えの版が読めない（v=1 が無い）"); return null; }
+        if (!hasVersion) { Log("控えの版が読めない（v=1 が無い）"); return null; }
         if (!hasKey) { Log("控えに key= が無い"); return null; }
         if (!hasExists) { Log("控えに exists= が無い"); return null; }
         return j;
@@ -319,7 +319,7 @@ static class GameKeyGuard {
 
             string dir = JournalDir();
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            byte[] bytes = new System.Text.UTF8Encoding(false).GetBytes(sb.ToString());
+            byte[] bytes = new UTF8Encoding(false).GetBytes(sb.ToString());
             // The backup must reach the disk before the registry is touched. Write-through plus
             // Flush(true) means a crash right after this point still leaves a usable backup for
             // Recover.
@@ -328,7 +328,7 @@ static class GameKeyGuard {
                 fs.Flush(true);
             }
             // 書けたことを読み戻して確かめる。
-            string back = File.ReadAllText(jp, new System.Text.UTF8Encoding(false));
+            string back = File.ReadAllText(jp, new UTF8Encoding(false));
             // The file is read back and compared with what was built. Any mismatch means no backup
             // can be trusted, so the key is not changed.
             if (back != sb.ToString()) {
@@ -419,96 +419,96 @@ static class GameKeyGuard {
     {
         string jp = JournalPath();
         if (!File.Exists(jp)) { Log("控えが無いので返却するものは無い"); return; }
-                        // Restoring from a backup that cannot be parsed could write garbage
-                        // values. The file is discarded so it does not block every later session.
-                        Journal j = ReadJournal(jp);
-                        if (j == null) {
-                            // 壊れた控えには触らない——レジストリを勝手に復元値で上書きしない。
-                            // 控えだけ捨てる（次のセッションを塞がない）。
-                            Log("返却: 控えが壊れているのでレジストリには触らず、控えだけ破棄する");
-                            try { File.Delete(jp); } catch { }
-                            return;
+        // Restoring from a backup that cannot be parsed could write garbage
+        // values. The file is discarded so it does not block every later session.
+        Journal j = ReadJournal(jp);
+        if (j == null) {
+            // 壊れた控えには触らない——レジストリを勝手に復元値で上書きしない。
+            // 控えだけ捨てる（次のセッションを塞がない）。
+            Log("返却: 控えが壊れているのでレジストリには触らず、控えだけ破棄する");
+            try { File.Delete(jp); } catch { }
+            return;
+        }
+        string rkey = j.Key;
+        // A key mismatch is only logged. The key recorded in the backup is
+        // restored, because that is the key that was actually changed.
+        if (keyPath.Length > 0 && !SameKey(rkey, keyPath)) Log("返却: 控えのキー(" + rkey + ")と設定のキー(" + keyPath + ")が違う。控えのキーへ戻す");
+        bool exists = j.Exists;
+        List<ValRec> vals = j.Vals;
+        if (!exists) {
+            // 当方が作ったキーなので、キーごと削除して元の姿（キー無し）に戻す。
+            // path が当方の値を指しているか、キーが空のときだけ消す。
+            if (!PointsAtUs(rkey)) {
+                Log("返却: キー HKCU\\" + rkey + " は当方を指していないので消さない（控えだけ破棄）");
+                try { File.Delete(jp); } catch { }
+                return;
+            }
+            try {
+                Registry.CurrentUser.DeleteSubKeyTree(rkey, false);
+                Log("返却: キーごと削除 HKCU\\" + rkey);
+            } catch (Exception e) { Log("返却: キー削除に失敗: " + e.Message); }
+            try {
+                // Only the immediate parent is checked and removed, and only when
+                // it is empty. For example, Software\redstone\kor\red.exe may
+                // remove Software\redstone\kor but never Software\redstone.
+                int slash = rkey.LastIndexOf('\\');
+                if (slash > 0) {
+                    string parent = rkey.Substring(0, slash);
+                    bool pempty = false;
+                    using (RegistryKey pk = Registry.CurrentUser.OpenSubKey(parent)) {
+                        if (pk != null) pempty = (pk.GetValueNames().Length == 0 && pk.GetSubKeyNames().Length == 0);
+                    }
+                    if (pempty) {
+                        Registry.CurrentUser.DeleteSubKey(parent, false);
+                        Log("返却: 空になった親キーも削除 HKCU\\" + parent);
+                    }
+                }
+            } catch (Exception e) { Log("返却: 親キーの後始末: " + e.Message); }
+        } else {
+            // 値を元の型で書き戻す。控えに無い、当方が足した値（path / Title / Version など）は
+            // 削除する = 元の姿に戻す。
+            IntPtr h;
+            int disp;
+            // Create-or-open is used instead of open, so a key removed since the
+            // snapshot is recreated. Read and write access are combined because
+            // the same handle is used for both deleting and setting values.
+            int rc = RegCreateKeyExW(new IntPtr(HKEY_CURRENT_USER), rkey, 0, null, 0, KEY_READ | KEY_WRITE, IntPtr.Zero, out h, out disp);
+            if (rc != ERROR_SUCCESS) {
+                Log("返却: キーを開けない rc=" + rc);
+                return;
+            }
+            try {
+                // Registry value names are case-insensitive, so the keep-list is
+                // too; otherwise "Path" and "path" would be treated as different
+                // values and one of them wrongly deleted.
+                Dictionary<string, bool> want = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+                foreach (ValRec r in vals) want[r.Name] = true;
+                using (RegistryKey nk = Registry.CurrentUser.OpenSubKey(rkey)) {
+                    if (nk != null) {
+                        // Values the backup lacks are deleted before the backed-up
+                        // ones are written back. The two sets never overlap, so
+                        // the order matters only for what is left if a step fails
+                        // partway.
+                        foreach (string nm in nk.GetValueNames()) {
+                            string n = (nm == null) ? "" : nm;
+                            if (want.ContainsKey(n)) continue;
+                            RegDeleteValueW(h, n);
+                            Log("返却: 当方が足した値を削除 " + n);
                         }
-                        string rkey = j.Key;
-                        // A key mismatch is only logged. The key recorded in the backup is
-                        // restored, because that is the key that was actually changed.
-                        if (keyPath.Length > 0 && !SameKey(rkey, keyPath)) Log("返却: 控えのキー(" + rkey + ")と設定のキー(" + keyPath + ")が違う。控えのキーへ戻す");
-                        bool exists = j.Exists;
-                        List<ValRec> vals = j.Vals;
-                        if (!exists) {
-                            // 当方が作ったキーなので、キーごと削除して元の姿（キー無し）に戻す。
-                            // path が当方の値を指しているか、キーが空のときだけ消す。
-                            if (!PointsAtUs(rkey)) {
-                                Log("返却: キー HKCU\\" + rkey + " は当方を指していないので消さない（控えだけ破棄）");
-                                try { File.Delete(jp); } catch { }
-                                return;
-                            }
-                            try {
-                                Registry.CurrentUser.DeleteSubKeyTree(rkey, false);
-                                Log("返却: キーごと削除 HKCU\\" + rkey);
-                            } catch (Exception e) { Log("返却: キー削除に失敗: " + e.Message); }
-                            try {
-                                // Only the immediate parent is checked and removed, and only when
-                                // it is empty. For example, Software\redstone\kor\red.exe may
-                                // remove Software\redstone\kor but never Software\redstone.
-                                int slash = rkey.LastIndexOf('\\');
-                                if (slash > 0) {
-                                    string parent = rkey.Substring(0, slash);
-                                    bool pempty = false;
-                                    using (RegistryKey pk = Registry.CurrentUser.OpenSubKey(parent)) {
-                                        if (pk != null) pempty = (pk.GetValueNames().Length == 0 && pk.GetSubKeyNames().Length == 0);
-                                    }
-                                    if (pempty) {
-                                        Registry.CurrentUser.DeleteSubKey(parent, false);
-                                        Log("返却: 空になった親キーも削除 HKCU\\" + parent);
-                                    }
-                                }
-                            } catch (Exception e) { Log("返却: 親キーの後始末: " + e.Message); }
-                        } else {
-                            // 値を元の型で書き戻す。控えに無い、当方が足した値（path / Title / Version など）は
-                            // 削除する = 元の姿に戻す。
-                            IntPtr h;
-                            int disp;
-                            // Create-or-open is used instead of open, so a key removed since the
-                            // snapshot is recreated. Read and write access are combined because
-                            // the same handle is used for both deleting and setting values.
-                            int rc = RegCreateKeyExW(new IntPtr(HKEY_CURRENT_USER), rkey, 0, null, 0, KEY_READ | KEY_WRITE, IntPtr.Zero, out h, out disp);
-                            if (rc != ERROR_SUCCESS) {
-                                Log("返却: キーを開けない rc=" + rc);
-                                return;
-                            }
-                            try {
-                                // Registry value names are case-insensitive, so the keep-list is
-                                // too; otherwise "Path" and "path" would be treated as different
-                                // values and one of them wrongly deleted.
-                                Dictionary<string, bool> want = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-                                foreach (ValRec r in vals) want[r.Name] = true;
-                                using (RegistryKey nk = Registry.CurrentUser.OpenSubKey(rkey)) {
-                                    if (nk != null) {
-                                        // Values the backup lacks are deleted before the backed-up
-                                        // ones are written back. The two sets never overlap, so
-                                        // the order matters only for what is left if a step fails
-                                        // partway.
-                                        foreach (string nm in nk.GetValueNames()) {
-                                            string n = (nm == null) ? "" : nm;
-                                            if (want.ContainsKey(n)) continue;
-                                            RegDeleteValueW(h, n);
-                                            Log("返却: 当方が足した値を削除 " + n);
-                                        }
-                                    }
-                                }
-                                foreach (ValRec r in vals) {
-                                    // Raw bytes go back with the type that was recorded, so
-                                    // REG_EXPAND_SZ, REG_MULTI_SZ, binary and DWORD values come
-                                    // back byte-for-byte rather than as strings.
-                                    rc = RegSetValueExW(h, r.Name, 0, r.Type, r.Data, r.Data.Length);
-                                    if (rc != ERROR_SUCCESS) Log("返却: 値の書き戻しに失敗 " + r.Name + " rc=" + rc);
-                                }
-                                Log("返却: 元の値 " + vals.Count + " 個を型ごと復元 HKCU\\" + rkey);
-                            } finally {
-                                RegCloseKey(h);
-                            }
-                        }
+                    }
+                }
+                foreach (ValRec r in vals) {
+                    // Raw bytes go back with the type that was recorded, so
+                    // REG_EXPAND_SZ, REG_MULTI_SZ, binary and DWORD values come
+                    // back byte-for-byte rather than as strings.
+                    rc = RegSetValueExW(h, r.Name, 0, r.Type, r.Data, r.Data.Length);
+                    if (rc != ERROR_SUCCESS) Log("返却: 値の書き戻しに失敗 " + r.Name + " rc=" + rc);
+                }
+                Log("返却: 元の値 " + vals.Count + " 個を型ごと復元 HKCU\\" + rkey);
+            } finally {
+                RegCloseKey(h);
+            }
+        }
         try { File.Delete(jp); } catch (Exception e) { Log("控えの削除に失敗: " + e.Message); }
     }
 
