@@ -433,9 +433,7 @@ static class GameKeyGuard {
         // A key mismatch is only logged. The key recorded in the backup is
         // restored, because that is the key that was actually changed.
         if (keyPath.Length > 0 && !SameKey(rkey, keyPath)) Log("返却: 控えのキー(" + rkey + ")と設定のキー(" + keyPath + ")が違う。控えのキーへ戻す");
-        bool exists = j.Exists;
-        List<ValRec> vals = j.Vals;
-        if (!exists) {
+        if (!j.Exists) {
             // 当方が作ったキーなので、キーごと削除して元の姿（キー無し）に戻す。
             // path が当方の値を指しているか、キーが空のときだけ消す。
             if (!PointsAtUs(rkey)) {
@@ -482,7 +480,7 @@ static class GameKeyGuard {
                 // too; otherwise "Path" and "path" would be treated as different
                 // values and one of them wrongly deleted.
                 Dictionary<string, bool> want = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-                foreach (ValRec r in vals) want[r.Name] = true;
+                foreach (ValRec r in j.Vals) want[r.Name] = true;
                 using (RegistryKey nk = Registry.CurrentUser.OpenSubKey(rkey)) {
                     if (nk != null) {
                         // Values the backup lacks are deleted before the backed-up
@@ -497,14 +495,14 @@ static class GameKeyGuard {
                         }
                     }
                 }
-                foreach (ValRec r in vals) {
+                foreach (ValRec r in j.Vals) {
                     // Raw bytes go back with the type that was recorded, so
                     // REG_EXPAND_SZ, REG_MULTI_SZ, binary and DWORD values come
                     // back byte-for-byte rather than as strings.
                     rc = RegSetValueExW(h, r.Name, 0, r.Type, r.Data, r.Data.Length);
                     if (rc != ERROR_SUCCESS) Log("返却: 値の書き戻しに失敗 " + r.Name + " rc=" + rc);
                 }
-                Log("返却: 元の値 " + vals.Count + " 個を型ごと復元 HKCU\\" + rkey);
+                Log("返却: 元の値 " + j.Vals.Count + " 個を型ごと復元 HKCU\\" + rkey);
             } finally {
                 RegCloseKey(h);
             }
